@@ -15,7 +15,7 @@ public sealed class LauncherForm : Form
     };
 
     private const string BundledVersion = "1.8.0";
-    private const string BundledSha256 = "277a6094d9f3b42e1549be2720f02540f301d90fe47d918a9d749413d6afcc3d";
+    private const string BundledSha256 = "57f14f0615a2d382e5d88365ec27cb992ec289136debfc6697958bce58fb3b1e";
     private const long MaximumPackageSize = 104_857_600; // 100 MiB
     private const long MaximumExtractedSize = 262_144_000; // 250 MiB
     private const string BundledPackagePath = @"downloads\QuestCompass-1.8.0.zip";
@@ -73,7 +73,6 @@ public sealed class LauncherForm : Form
         _gamePath.BackColor = Color.FromArgb(13, 18, 16);
         _gamePath.ForeColor = ForeColor;
         _gamePath.BorderStyle = BorderStyle.FixedSingle;
-        _gamePath.PlaceholderText = @"Например: C:\World of Warcraft\_classic_beta_";
         var browse = CreateButton("Обзор…", false);
         browse.SetBounds(548, 47, 120, 36);
         browse.Anchor = AnchorStyles.Top | AnchorStyles.Right;
@@ -134,7 +133,6 @@ public sealed class LauncherForm : Form
         using var dialog = new FolderBrowserDialog
         {
             Description = "Выберите папку WoW Forever или папку _classic_beta_",
-            UseDescriptionForTitle = true,
             SelectedPath = Directory.Exists(_gamePath.Text) ? _gamePath.Text : string.Empty
         };
 
@@ -570,7 +568,7 @@ public sealed class LauncherForm : Form
             throw new InvalidDataException("Размер архива превышает допустимый лимит.");
         }
 
-        await using var input = await response.Content.ReadAsStreamAsync();
+        using var input = await response.Content.ReadAsStreamAsync();
         using var output = new MemoryStream();
         var buffer = new byte[81920];
         while (true)
