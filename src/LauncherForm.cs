@@ -67,6 +67,7 @@ public sealed class LauncherForm : Form
         root.Controls.Add(header, 0, 0);
 
         var form = new Panel { Dock = DockStyle.Fill, Padding = new Padding(18), BackColor = Color.FromArgb(23, 30, 27) };
+        root.Controls.Add(form, 0, 1);
         var label = new Label { Text = "Папка клиента WoW Forever", AutoSize = true, ForeColor = Color.FromArgb(200, 209, 199), Location = new Point(18, 18) };
         _gamePath.SetBounds(18, 48, 520, 34);
         _gamePath.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
@@ -95,7 +96,6 @@ public sealed class LauncherForm : Form
         form.Controls.Add(_version);
         form.Controls.Add(_installButton);
         form.Controls.Add(_checkButton);
-        root.Controls.Add(form, 0, 1);
 
         var stage = new Panel { Dock = DockStyle.Fill, Padding = new Padding(18, 14, 18, 12), BackColor = Color.FromArgb(27, 37, 30) };
         _status.Text = "Выберите папку игры. Текущий аддон бесплатный и продолжит работать независимо от подписки.";
