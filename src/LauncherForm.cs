@@ -31,7 +31,7 @@ public sealed class LauncherForm : Form
     private readonly Button _installButton = new();
     private readonly Button _checkButton = new();
     private string _manifestUrl = string.Empty;
-    private string _installedVersion = "1.8.0";
+    private string _installedVersion = BundledVersion;
 
     private const string SettingsFileName = "launcher-settings.json";
 
