@@ -115,7 +115,7 @@ public sealed class LauncherForm : Form
 
     private static Button CreateButton(string text, bool primary)
     {
-        var button = new Button
+        return new Button
         {
             Text = text,
             FlatStyle = FlatStyle.Flat,
@@ -125,7 +125,6 @@ public sealed class LauncherForm : Form
             Cursor = Cursors.Hand,
             UseVisualStyleBackColor = false
         };
-        return button;
     }
 
     private void BrowseForGameFolder(object? sender, EventArgs e)
