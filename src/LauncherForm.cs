@@ -546,11 +546,10 @@ public sealed class LauncherForm : Form
 
     private static void VerifyHash(byte[] content, string expectedHash)
     {
-        var actualHash = Convert.ToHexStringLower(SHA256.HashData(content));
         // FromHexString throws FormatException on non-hex or odd-length text, which the install
         // catch does not list; the feed hash is checked for 64 hex digits before it gets here, and
         // the bundled constant is fixed.
-        if (!CryptographicOperations.FixedTimeEquals(Convert.FromHexString(actualHash), Convert.FromHexString(expectedHash)))
+        if (!CryptographicOperations.FixedTimeEquals(SHA256.HashData(content), Convert.FromHexString(expectedHash)))
         {
             throw new InvalidDataException("Контрольная сумма архива не совпадает.");
         }
