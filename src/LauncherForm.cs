@@ -401,7 +401,7 @@ public sealed class LauncherForm : Form
             // mismatched folders fails before anything installed is touched.
             foreach (var folder in AddonFolderNames)
             {
-                if (!File.Exists(Path.Combine(staging, folder, folder == "QuestCompass" ? "QuestCompass.toc" : "QuestCompass_Data.toc")))
+                if (!File.Exists(Path.Combine(staging, folder, $"{folder}.toc")))
                 {
                     throw new InvalidDataException($"В архиве отсутствует {folder} или его TOC-файл.");
                 }
