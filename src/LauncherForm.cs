@@ -66,8 +66,8 @@ public sealed class LauncherForm : Form
         header.Controls.Add(subtitle);
         root.Controls.Add(header, 0, 0);
 
-        var form = new Panel { Dock = DockStyle.Fill, Padding = new Padding(18), BackColor = Color.FromArgb(23, 30, 27) };
-        root.Controls.Add(form, 0, 1);
+        var folderPanel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(18), BackColor = Color.FromArgb(23, 30, 27) };
+        root.Controls.Add(folderPanel, 0, 1);
         var label = new Label { Text = "Папка клиента WoW Forever", AutoSize = true, ForeColor = Color.FromArgb(200, 209, 199), Location = new Point(18, 18) };
         _gamePath.SetBounds(18, 48, 520, 34);
         _gamePath.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
@@ -90,20 +90,20 @@ public sealed class LauncherForm : Form
         _checkButton.SetBounds(218, 124, 190, 39);
         _checkButton.Click += async (_, _) => await CheckForUpdatesAsync(requireGamePath: true);
 
-        form.Controls.Add(label);
-        form.Controls.Add(_gamePath);
-        form.Controls.Add(browse);
-        form.Controls.Add(_version);
-        form.Controls.Add(_installButton);
-        form.Controls.Add(_checkButton);
+        folderPanel.Controls.Add(label);
+        folderPanel.Controls.Add(_gamePath);
+        folderPanel.Controls.Add(browse);
+        folderPanel.Controls.Add(_version);
+        folderPanel.Controls.Add(_installButton);
+        folderPanel.Controls.Add(_checkButton);
 
-        var stage = new Panel { Dock = DockStyle.Fill, Padding = new Padding(18, 14, 18, 12), BackColor = Color.FromArgb(27, 37, 30) };
+        var statusPanel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(18, 14, 18, 12), BackColor = Color.FromArgb(27, 37, 30) };
         _status.Text = "Выберите папку игры. Текущий аддон бесплатный и продолжит работать независимо от подписки.";
         _status.Dock = DockStyle.Fill;
         _status.ForeColor = Color.FromArgb(207, 218, 204);
         _status.AutoEllipsis = true;
-        stage.Controls.Add(_status);
-        root.Controls.Add(stage, 0, 2);
+        statusPanel.Controls.Add(_status);
+        root.Controls.Add(statusPanel, 0, 2);
 
         var footer = new Panel { Dock = DockStyle.Fill };
         var license = new Label { Text = "QuestCompass распространяется по GPLv3. Лаунчер устанавливает публичные релизы и не блокирует аддон.", AutoSize = false, Dock = DockStyle.Top, Height = 42, ForeColor = Color.FromArgb(131, 145, 135) };
